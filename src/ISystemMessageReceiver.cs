@@ -1,0 +1,5 @@
+namespace TaskLibrary.Channels {
+    public interface ISystemMessageReceiver {
+        void ReceiveSystemMessage(SystemMessage message);
+    }
+}

@@ -1,0 +1,9 @@
+namespace TaskLibrary.Channels
+{
+    /// <summary>
+    /// Base type for control messages that travel beside ordinary traffic.
+    /// </summary>
+    public abstract class SystemMessage
+    {        
+    }
+}

@@ -48,7 +48,7 @@ namespace TaskLibrary.Channels.Tests
         }
 
         [Fact]
-        public async Task PipingForwardsMessagesAndSystemMessagesAndDisposesTheReceiver()
+        public async Task Piping()
         {
             var sender = Channel.CreateSingle<int, int>();
             var receiver = Channel.CreateSingle<int, int>();
@@ -59,6 +59,13 @@ namespace TaskLibrary.Channels.Tests
             sender.SetHandler(receiver);
             Assert.Equal(2, await sender.Receive(1, CancellationToken.None));
             sender.ReceiveSystemMessage(BeginBufferedDistribution.GetInstance<int>());
+            Assert.Single(systemMessages);
+
+            // The IMessageSender form forwards messages but not system messages.
+            var plainSender = Channel.CreateSingle<int, int>();
+            plainSender.SetHandler((IMessageReceiver<int, int>)receiver);
+            Assert.Equal(3, await plainSender.Receive(2, CancellationToken.None));
+            plainSender.ReceiveSystemMessage(BeginBufferedDistribution.GetInstance<int>());
             Assert.Single(systemMessages);
 
             sender.Dispose();

@@ -10,12 +10,11 @@ namespace TaskLibrary.Channels.Tests
 
     public class ChannelJobTests
     {
-        static DistributiveChannel<Msg, Reply> Route(Channel<Holder<Msg>, OptionalHolder<Reply>> channel)
+        static void Route(Channel<Holder<Msg>, OptionalHolder<Reply>> channel)
         {
             var distributive = channel.Distribute();
             distributive.GetChannel(1).SetHandler((m, ct) => Task.FromResult<Reply>(new Pong { N = m.N + 1 }));
             distributive.GetChannel(2).SetHandler((m, ct) => Task.FromResult<Reply>(new Pong { N = m.N + 2 }));
-            return distributive;
         }
 
         [Fact]

@@ -95,6 +95,7 @@ namespace TaskLibrary.Channels
 
         public void Dispose()
         {
+            _subscription.Dispose();
             _handlers.Clear();
         }
 

@@ -10,11 +10,12 @@ namespace TaskLibrary.Channels.Tests
 
     public class ChannelJobTests
     {
-        static void Route(Channel<Holder<Msg>, OptionalHolder<Reply>> channel)
+        static DistributiveChannel<Msg, Reply> Route(Channel<Holder<Msg>, OptionalHolder<Reply>> channel)
         {
             var distributive = channel.Distribute();
             distributive.GetChannel(1).SetHandler((m, ct) => Task.FromResult<Reply>(new Pong { N = m.N + 1 }));
             distributive.GetChannel(2).SetHandler((m, ct) => Task.FromResult<Reply>(new Pong { N = m.N + 2 }));
+            return distributive;
         }
 
         [Fact]
@@ -126,7 +127,7 @@ namespace TaskLibrary.Channels.Tests
         public async Task RoutingByAddress()
         {
             var channel = Channel.CreateParallel<Msg, Reply>();
-            Route(channel);
+            var distributive = Route(channel);
 
             var single = await channel.Receive(new Ping { Address = 2, N = 1 }, CancellationToken.None);
             Assert.Equal(3, single.OptionalValue.Value.N);
@@ -139,6 +140,10 @@ namespace TaskLibrary.Channels.Tests
             var applied = new List<Msg>();
             batch.Apply(applied.Add);
             Assert.Equal(batch.Array, applied);
+
+            // Disposing takes the routing handler off the channel: no handler answers then.
+            distributive.Dispose();
+            Assert.False((await channel.Receive(new Ping { Address = 2, N = 1 }, CancellationToken.None)).OptionalValue.HasValue);
         }
 
         [Fact]

@@ -30,13 +30,13 @@ namespace TaskLibrary.Channels
             CancellationToken ct) => new CancellableReceiver<TMessage, TResponse>(receiver, ct);
 
         /// <summary>
-        /// The double cast first upcasts to the base message type, then relies on a conversion to
-        /// Holder of that type.
+        /// The message upcasts to the base message type and converts implicitly to a Holder of that
+        /// type.
         /// </summary>
         public static Task SendAsync<TMessageBase, TMessage, TResponse>(
             this CancellableReceiver<TMessageBase, TResponse> receiver, TMessage message)
             where TMessage : TMessageBase =>
-            receiver.Receiver.SendAsync((Holder<TMessageBase>)(TMessageBase)message, receiver.CancellationToken);
+            receiver.Receiver.SendAsync(message, receiver.CancellationToken);
 
         /// <summary>
         /// Casts the receiver to IMessageReceiver; this throws if the receiver does not implement

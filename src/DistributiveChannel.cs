@@ -70,8 +70,7 @@ namespace TaskLibrary.Channels
                     var s = m.Value;
                     var message = s as IDistributiveMessage;
                     var h = GetHandler(message?.Address);
-                    var r = (h == null) ? default(TResponse) : await h.Invoke(s, ct);
-                    return r;
+                    return (h == null) ? default(TResponse) : await h.Invoke(s, ct);
                 }
             });
         }

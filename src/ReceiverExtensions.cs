@@ -55,11 +55,7 @@ namespace TaskLibrary.Channels
             where TMessage : TMessageBase
             where TResponse : TResponseBase
         {
-            TResponseBase retbase = await receiver.Receive(
-                (TMessageBase)(TMessage)message,
-                ct);
-
-            return (TResponse)retbase;
+            return (TResponse)await receiver.Receive((TMessage)message, ct);
         }
 
         /// <summary>
@@ -78,7 +74,7 @@ namespace TaskLibrary.Channels
             where TMessage : TMessageBase
             where TResponse : class, TResponseBase
         {
-            var ret = await receiver.Receive((TMessageBase)(TMessage)message, ct);
+            var ret = await receiver.Receive((TMessage)message, ct);
             return ret.OptionalValue.Downcast<TResponseBase, TResponse>();
         }
 

@@ -48,7 +48,7 @@ namespace TaskLibrary.Channels
 
                 if (a != null)
                 {
-                    var ls = new Task<TResponse>[a.Length];
+                    var tasks = new Task<TResponse>[a.Length];
 
                     // Batch entries start concurrently and responses keep input order, so response
                     // i belongs to message i.
@@ -58,11 +58,11 @@ namespace TaskLibrary.Channels
                         var h = GetHandler(message?.Address);
                         // An entry with no matching handler yields default(TResponse) instead of
                         // failing the batch.
-                        ls[i] = (h == null) ? _defaultTask : h.Invoke(a[i], ct);
+                        tasks[i] = (h == null) ? _defaultTask : h.Invoke(a[i], ct);
                     }
                     
                     // If any handler faults, WhenAll faults and the whole batch response is lost.
-                    var r = await Task.WhenAll(ls);
+                    var r = await Task.WhenAll(tasks);
                     return new OptionalHolder<TResponse>(r);
                 }
                 else
